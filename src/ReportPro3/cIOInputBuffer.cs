@@ -1,0 +1,17 @@
+namespace ReportPro3
+{
+    /*
+        cIOInputBuffer Class Definition
+    */
+    public partial class cIOInputBuffer : cIOBuffer
+    {
+        /// <summary>
+        /// A plain memory buffer has nothing more to read, so once its bytes are used up the input
+        /// ends.
+        /// </summary>
+        public virtual bool FetchData()
+        {
+            return false;
+        }
+    }
+}
