@@ -1,3 +1,5 @@
+using System;
+
 namespace ReportPro3
 {
     /*
@@ -5,6 +7,14 @@ namespace ReportPro3
     */
     public partial class cIOInputBuffer : cIOBuffer
     {
+        /// <summary>
+        /// The whole block counts as data to read.
+        /// </summary>
+        public cIOInputBuffer(IntPtr pData, uint nSize) : base(pData, nSize)
+        {
+            nBytesUsed = nSize;
+        }
+
         /// <summary>
         /// A plain memory buffer has nothing more to read, so once its bytes are used up the input
         /// ends.

@@ -1,4 +1,5 @@
 using System;
+using ReportPro3_Compression;
 
 namespace ReportPro3
 {
@@ -8,6 +9,15 @@ namespace ReportPro3
     public partial class cIOInputFile : cIOInputBuffer
     {
         protected unsafe void* hFile;
+
+        /// <summary>
+        /// Reads the first block at once, since packing preloads its window from the buffer.
+        /// </summary>
+        public unsafe cIOInputFile(string cFile) : base(XSharp.RT.Functions.MemAlloc(Functions.DEFAULT_BUFFER_SIZE), Functions.DEFAULT_BUFFER_SIZE)
+        {
+            hFile = XSharp.Core.Functions.FOpen(cFile).ToPointer();
+            FetchData();
+        }
 
         /// <summary>
         /// Frees the handle and the read buffer this class owns. Clearing both pointers makes a

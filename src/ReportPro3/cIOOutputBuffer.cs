@@ -1,3 +1,5 @@
+using System;
+
 namespace ReportPro3
 {
     /*
@@ -5,6 +7,14 @@ namespace ReportPro3
     */
     public partial class cIOOutputBuffer : cIOBuffer
     {
+        /// <summary>
+        /// The block is cleared, since the packer ORs bits into it.
+        /// </summary>
+        public cIOOutputBuffer(IntPtr pData, uint nSize) : base(pData, nSize)
+        {
+            XSharp.RT.Functions.MemClear(pData, nSize);
+        }
+
         /// <summary>
         /// Counts bytes as written without moving them. A partly filled byte (bit position below 8)
         /// still counts as one whole byte.

@@ -1,4 +1,5 @@
 using System;
+using ReportPro3_Compression;
 
 namespace ReportPro3
 {
@@ -8,6 +9,11 @@ namespace ReportPro3
     public partial class cIOOutputFile : cIOOutputBuffer
     {
         protected unsafe void* hFile;
+
+        public unsafe cIOOutputFile(string cFile) : base(XSharp.RT.Functions.MemAlloc(Functions.DEFAULT_BUFFER_SIZE), Functions.DEFAULT_BUFFER_SIZE)
+        {
+            hFile = XSharp.Core.Functions.FCreate(cFile).ToPointer();
+        }
 
         /// <summary>
         /// Flushes before closing so a partly filled last byte still reaches the file.

@@ -25,8 +25,8 @@ namespace ReportPro3_Compression
 
             LZSS oComp = new LZSS();
 
-            // Packing starts from the input's nBytesUsed, which the buffer constructor sets to
-            // zero. That value controls how much is preloaded into the window.
+            // Packing starts from the input's nBytesUsed, which the buffer constructor sets to the
+            // block's size. That value controls how much is preloaded into the window.
             uint nBytesUsed = oComp.Compress(oInFile, oOutFile);
 
             oComp.Destroy();
