@@ -5,8 +5,8 @@ using static ReportPro3_Compression.LzssTreeHelpers;
 namespace ReportPro3
 {
     /// <summary>
-    /// Tree node for one window position. LZSS_NODE_SIZE (16) is used as the stride through the
-    /// node array.
+    /// Tree node for one window position. LZSS_NODE_SIZE (the size of this struct) is used as the
+    /// stride through the node array.
     /// </summary>
     public struct LZSSNode
     {

@@ -12,7 +12,7 @@ namespace ReportPro3_Compression
     public static class Functions
     {
         public const int DEFAULT_BUFFER_SIZE = 16384;
-        public const uint LZSS_NODE_SIZE = 16u;
+        public static readonly unsafe uint LZSS_NODE_SIZE = (uint)sizeof(LZSSNode);
 
         /// <summary>
         /// Packs one memory block into another and returns the number of packed bytes. The caller
