@@ -214,11 +214,15 @@ namespace ReportPro3
                         pReplacement->sParent = pNodeParent;
                     }
 
-                    // If the removed node was a root, the root slot is keyed by its first byte,
-                    // which is read before that byte is overwritten.
+                    // A node with no parent is either a root, whose slot is keyed by its first byte
+                    // (read before that byte is overwritten), or in no tree at all: a position never
+                    // inserted or one that _ReplaceNode detached. Only a root may change its slot.
                     if (pNodeParent == null)
                     {
-                        pRoots[pWindow[nOldPos]] = pReplacement;
+                        if (pRoots[pWindow[nOldPos]] == sOldNode)
+                        {
+                            pRoots[pWindow[nOldPos]] = pReplacement;
+                        }
                     }
                     else if (pNodeParent->sSmallerChild == sOldNode)
                     {
