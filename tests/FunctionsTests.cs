@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
+using ReportPro3;
 using ReportPro3_Compression;
 using Xunit;
 
@@ -82,6 +83,38 @@ public class FunctionsTests
 
         Assert.True(aPacked.Length < aSource.Length / 10, $"{aSource.Length} bytes packed to {aPacked.Length}");
         Assert.Equal(aSource, Unpack(aPacked, aSource.Length));
+    }
+
+    private class TreeProbe : LZSS
+    {
+        public unsafe bool AnyNodeHasASmallerChild()
+        {
+            for (uint i = 0; i < 1024; i++)
+            {
+                if (((LZSSNode*)(pNodes + Functions.LZSS_NODE_SIZE * i))->sSmallerChild != null)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+    }
+
+    [Fact]
+    public unsafe void SearchTreesBranchBothWays()
+    {
+        // Strings that sort below a node go to its smaller side; were every one sent to the larger
+        // side, each tree would be a chain that every insertion walks in full.
+        byte[] aSource = Words(3000);
+        byte[] aPacked = new byte[aSource.Length * 2];
+        TreeProbe oComp = new TreeProbe();
+        fixed (byte* pSource = aSource, pPacked = aPacked)
+        {
+            oComp.Compress(new cIOInputBuffer((IntPtr)pSource, (uint)aSource.Length), new cIOOutputBuffer((IntPtr)pPacked, (uint)aPacked.Length));
+        }
+
+        Assert.True(oComp.AnyNodeHasASmallerChild());
+        oComp.Destroy();
     }
 
     [Fact]

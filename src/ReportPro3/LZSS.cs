@@ -278,7 +278,7 @@ namespace ReportPro3
                             // because every tree holds only strings starting with the same byte.
                             while (nLen <= nLookAhadByteCount)  // match loop - for all of the byte 'string'
                             {
-                                nDiff = (byte)(pWindow[(nMatch + nLen) & WINDOW_POS_MASK] - pWindow[(nLook + nLen) & WINDOW_POS_MASK]);
+                                nDiff = pWindow[(nMatch + nLen) & WINDOW_POS_MASK] - pWindow[(nLook + nLen) & WINDOW_POS_MASK];
 
                                 if (nDiff != 0)
                                 {
