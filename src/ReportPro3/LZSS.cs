@@ -70,22 +70,22 @@ namespace ReportPro3
         {
             // Up to 65 bytes are preloaded into the window as the look-ahead that matches are
             // searched in.
-            uint nLookAhadByteCount = Math.Min(oInput.nBytesUsed, (uint)LOOK_AHEAD_SIZE);
-            XSharp.RT.Functions.MemCopy((IntPtr)pWindow, (IntPtr)oInput.pBuffer, nLookAhadByteCount);
+            uint nLookAheadByteCount = Math.Min(oInput.nBytesUsed, (uint)LOOK_AHEAD_SIZE);
+            XSharp.RT.Functions.MemCopy((IntPtr)pWindow, (IntPtr)oInput.pBuffer, nLookAheadByteCount);
 
             // skip over the ones that we're copied into the window already
-            oInput.nPos += nLookAhadByteCount;
+            oInput.nPos += nLookAheadByteCount;
 
             uint nCurrentPos = 0;
             uint nMatchLen = 0;
             uint nMatchPos = 0;
-            uint c, mi, p, nShift, nMask, operand, nOldPos, nMatch, nLook, nLen;
+            uint c, nBits, nBitsPut, nShift, nMask, operand, nOldPos, nMatch, nLook, nLen;
             int nRunLen;
             int nDiff = 0;
             LZSSNode* sOldNode, sNewNode, pParent, pReplacement, pNodeParent, pChild;
             void** pRoot;
 
-            while (nLookAhadByteCount != 0)
+            while (nLookAheadByteCount != 0)
             {
                 // Matches of one byte or less are sent as a literal: a 1 flag plus 8 data bits, 9
                 // bits in total.
@@ -93,7 +93,7 @@ namespace ReportPro3
                 {
                     c = (uint)WRITE_CHAR_MASK | pWindow[nCurrentPos];
                     nRunLen = 1;
-                    mi = 1 + 8;
+                    nBits = 1 + 8;
                 }
                 else
                 {
@@ -102,38 +102,38 @@ namespace ReportPro3
                     c = nMatchPos << LENGTH_BIT_COUNT;
                     c |= nMatchLen - MATCH_LEN_ADJUST;
                     nRunLen = (int)nMatchLen;
-                    mi = RUN_BIT_LENGTH;
+                    nBits = RUN_BIT_LENGTH;
                 }
 
-                // Writes the mi low bits of c, high bits first, filling each output byte from its
+                // Writes the nBits low bits of c, high bits first, filling each output byte from its
                 // high end across byte boundaries.
-                while (mi != 0)
+                while (nBits != 0)
                 {
-                    nShift = 32 - mi;
+                    nShift = 32 - nBits;
                     nMask = uint.MaxValue >> (int)nShift;
 
-                    if (mi < oOutPut.nBitPos)
+                    if (nBits < oOutPut.nBitPos)
                     {
-                        p = mi;
-                        nShift = oOutPut.nBitPos - mi;
+                        nBitsPut = nBits;
+                        nShift = oOutPut.nBitPos - nBits;
                         operand = (c & nMask) << (int)nShift;
                     }
-                    else if (mi > oOutPut.nBitPos)
+                    else if (nBits > oOutPut.nBitPos)
                     {
-                        p = oOutPut.nBitPos;
-                        nShift = mi - oOutPut.nBitPos;
+                        nBitsPut = oOutPut.nBitPos;
+                        nShift = nBits - oOutPut.nBitPos;
                         operand = (c & nMask) >> (int)nShift;
                     }
                     else
                     {
-                        p = mi;
+                        nBitsPut = nBits;
                         operand = c & nMask;
                     }
                     // ORing works only because the output bytes start at zero.
                     oOutPut.pBuffer[oOutPut.nPos] |= (byte)operand;
 
-                    mi -= p;
-                    oOutPut.nBitPos -= p;
+                    nBits -= nBitsPut;
+                    oOutPut.nBitPos -= nBitsPut;
                     if (oOutPut.nBitPos == 0)
                     {
                         oOutPut.nPos++;
@@ -237,7 +237,7 @@ namespace ReportPro3
                     // reaches zero, packing stops.
                     if (oInput.nPos >= oInput.nBytesUsed && !oInput.FetchData())
                     {
-                        if (--nLookAhadByteCount == 0)
+                        if (--nLookAheadByteCount == 0)
                         {
                             break;
                         }
@@ -276,7 +276,7 @@ namespace ReportPro3
                             nLen = 1;
                             // Strings are compared from offset 1 onward. Offset 0 always matches
                             // because every tree holds only strings starting with the same byte.
-                            while (nLen <= nLookAhadByteCount)  // match loop - for all of the byte 'string'
+                            while (nLen <= nLookAheadByteCount)  // match loop - for all of the byte 'string'
                             {
                                 nDiff = pWindow[(nMatch + nLen) & WINDOW_POS_MASK] - pWindow[(nLook + nLen) & WINDOW_POS_MASK];
 
@@ -297,10 +297,10 @@ namespace ReportPro3
                                 // A full-length match means the strings are identical, so the new
                                 // node replaces the old one in the tree rather than being added
                                 // beside it.
-                                if (nMatchLen >= nLookAhadByteCount)
+                                if (nMatchLen >= nLookAheadByteCount)
                                 {
                                     // if we found the maximum allowed look ahead size,
-                                    nMatchLen = nLookAhadByteCount;
+                                    nMatchLen = nLookAheadByteCount;
                                     LzssTreeHelpers._ReplaceNode(pWindow, pRoots, pParent, sNewNode);
                                     break;
                                 }
