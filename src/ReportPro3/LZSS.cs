@@ -39,13 +39,13 @@ namespace ReportPro3
             }
             XSharp.RT.Functions.MemClear((IntPtr)pWindow, WINDOW_SIZE);
 
-            pNodes = (byte*)XSharp.RT.Functions.MemAlloc((uint)WINDOW_SIZE * Functions.LZSS_NODE_SIZE).ToPointer();
+            pNodes = (byte*)XSharp.RT.Functions.MemAlloc(WINDOW_SIZE * Functions.LZSS_NODE_SIZE).ToPointer();
 
             if (pNodes == null)
             {
                 Destroy();
             }
-            XSharp.RT.Functions.MemClear((IntPtr)pNodes, (uint)WINDOW_SIZE * Functions.LZSS_NODE_SIZE);
+            XSharp.RT.Functions.MemClear((IntPtr)pNodes, WINDOW_SIZE * Functions.LZSS_NODE_SIZE);
 
             pRoots = (void**)XSharp.RT.Functions.MemAlloc((uint)(sizeof(IntPtr) * 256)).ToPointer();
 
@@ -70,10 +70,10 @@ namespace ReportPro3
         {
             // Up to 65 bytes are preloaded into the window as the look-ahead that matches are
             // searched in.
-            uint nLookAheadByteCount = Math.Min(oInput.nBytesUsed, (uint)LOOK_AHEAD_SIZE);
+            uint nLookAheadByteCount = Math.Min(oInput.nBytesUsed, LOOK_AHEAD_SIZE);
             XSharp.RT.Functions.MemCopy((IntPtr)pWindow, (IntPtr)oInput.pBuffer, nLookAheadByteCount);
 
-            // skip over the ones that we're copied into the window already
+            // skip over the ones that were copied into the window already
             oInput.nPos += nLookAheadByteCount;
 
             uint nCurrentPos = 0;
